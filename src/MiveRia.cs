@@ -1,8 +1,10 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -230,6 +232,84 @@ namespace MiveRia
                 File.AppendAllText(_logFilePath, line);
             }
             catch { }
+        }
+    }
+
+    // ==========================
+    // OSC client (UDP)
+    // ==========================
+    internal class OscClient
+    {
+        // One client per host:port, shared by every key and dial.
+        private static readonly ConcurrentDictionary<string, OscClient> _clients = new ConcurrentDictionary<string, OscClient>();
+
+        private readonly string _host;
+        private readonly int _port;
+        private readonly UdpClient _udp = new UdpClient();
+
+        private OscClient(string host, int port)
+        {
+            _host = host;
+            _port = port;
+        }
+
+        public static OscClient GetOrCreate(string host, int port)
+        {
+            return _clients.GetOrAdd(host + ":" + port, _ => new OscClient(host, port));
+        }
+
+        /// <summary>
+        /// Sends one OSC 1.0 message in one datagram: address, type tags, then the arguments
+        /// (int32 'i', float32 'f', string 's'), big-endian. A failure is logged, not thrown.
+        /// </summary>
+        public void Send(string address, params object[] args)
+        {
+            try
+            {
+                var ms = new MemoryStream();
+                WriteOscString(ms, address);
+                var tags = new StringBuilder(",");
+                foreach (var a in args)
+                {
+                    tags.Append(a is int ? 'i' : a is float ? 'f' : 's');
+                }
+                WriteOscString(ms, tags.ToString());
+
+                var word = new byte[4];
+                foreach (var a in args)
+                {
+                    if (a is int i)
+                    {
+                        BinaryPrimitives.WriteInt32BigEndian(word, i);
+                        ms.Write(word, 0, 4);
+                    }
+                    else if (a is float f)
+                    {
+                        BinaryPrimitives.WriteSingleBigEndian(word, f);
+                        ms.Write(word, 0, 4);
+                    }
+                    else
+                    {
+                        WriteOscString(ms, a?.ToString() ?? "");
+                    }
+                }
+
+                byte[] data = ms.ToArray();
+                _udp.Send(data, data.Length, _host, _port);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"OscClient.Send {_host}:{_port} {address} exception: {ex.Message}");
+            }
+        }
+
+        // An OSC string is UTF-8, NUL-terminated and padded with NULs to a multiple of 4 bytes.
+        private static void WriteOscString(Stream ms, string s)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(s);
+            ms.Write(bytes, 0, bytes.Length);
+            int pad = 4 - bytes.Length % 4;
+            ms.Write(new byte[pad], 0, pad);
         }
     }
 }
