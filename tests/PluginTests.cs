@@ -22,7 +22,7 @@ namespace MiveRia.Tests
         private const string Button = "com.alnolia.osc.button";
         private const string Dial = "com.alnolia.osc.dial";
 
-        private static readonly string PluginDir = typeof(PluginTests).Assembly
+        internal static readonly string PluginDir = typeof(PluginTests).Assembly
             .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "PluginDir").Value!;
 
         private static string Log => File.ReadAllText(Path.Combine(PluginDir, "alnolia_osc_log.txt"));
