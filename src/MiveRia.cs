@@ -157,14 +157,15 @@ namespace MiveRia
     class OscDialAbsState
     {
         /// <summary>
-        /// Starts at 50.0, the middle of the default AbsMin 0 to AbsMax 100 range; other ranges do
-        /// not move this start.
+        /// 50.0 is the middle of the default AbsMin 0 to AbsMax 100 range; the handlers that create
+        /// a state start it at the middle of the dial's own range.
         /// </summary>
         public double CurrentValue { get; set; } = 50.0;
         /// <summary>
-        /// UTC is used so that time between rotations is unaffected by local clock changes.
+        /// UTC is used so that time between rotations is unaffected by local clock changes. It
+        /// starts at MinValue, no earlier pulse, so the first accelerated turn counts as slow.
         /// </summary>
-        public DateTime LastRotateTime { get; set; } = DateTime.UtcNow;
+        public DateTime LastRotateTime { get; set; } = DateTime.MinValue;
         /// <summary>
         /// Holds the on/off state the press toggle flips between, separate from the button's
         /// ToggleIsOn.

@@ -1151,8 +1151,7 @@ namespace MiveRia
                         // to the midpoint whenever the process restarts.
                         absState = new OscDialAbsState
                         {
-                            CurrentValue = (s.AbsMin + s.AbsMax) * 0.5,
-                            LastRotateTime = DateTime.UtcNow
+                            CurrentValue = (s.AbsMin + s.AbsMax) * 0.5
                         };
                         _dialAbsState[context] = absState;
                     }
@@ -1165,9 +1164,9 @@ namespace MiveRia
                     int mag = Math.Abs(ticks);
 
                     double accelMultiplier = 1.0;
-                    // The first pulse after enabling acceleration measures its gap from the time
-                    // the state was created, or from the last accelerated turn. The timestamp is
-                    // only updated inside this branch.
+                    // A pulse measures its gap from the last accelerated turn. A new state holds
+                    // no earlier pulse, so its first accelerated turn counts as slow (x2). The
+                    // timestamp is only updated inside this branch.
                     if (s.AbsAccelEnabled)
                     {
                         var now = DateTime.UtcNow;
@@ -1268,11 +1267,10 @@ namespace MiveRia
                 var client = OscClient.GetOrCreate(s.OscHost, s.OscPort);
 
                 // Press state shares its object with the absolute-mode state. A state created here
-                // starts CurrentValue at its type default, not at the range midpoint, and a later
-                // absolute turn uses that value after clamping.
+                // also starts CurrentValue at the range midpoint, as a first absolute turn does.
                 if (!_dialAbsState.TryGetValue(context, out var absState))
                 {
-                    absState = new OscDialAbsState();
+                    absState = new OscDialAbsState { CurrentValue = (s.AbsMin + s.AbsMax) * 0.5 };
                     _dialAbsState[context] = absState;
                 }
 
