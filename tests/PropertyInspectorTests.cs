@@ -42,6 +42,9 @@ namespace MiveRia.Tests
                 start.ArgumentList.Add(a);
             }
             using var chromium = Process.Start(start)!;
+            // Its output is drained, unread, so that a full pipe can't stall it.
+            chromium.BeginOutputReadLine();
+            chromium.BeginErrorReadLine();
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
