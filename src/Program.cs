@@ -1064,9 +1064,9 @@ namespace MiveRia
                 }
 
                 OscDialSettings s;
-                if (payload.TryGetProperty("settings", out var settingsEl0) && IsNonEmptyObject(settingsEl0))
+                if (payload.TryGetProperty("settings", out var settingsEl) && IsNonEmptyObject(settingsEl))
                 {
-                    s = ParseOscDialSettings(settingsEl0);
+                    s = ParseOscDialSettings(settingsEl);
                 }
                 else if (_dialSettings.TryGetValue(context, out var cached))
                 {
@@ -1465,11 +1465,11 @@ namespace MiveRia
             if (s.TryGetProperty("relLeftExtraArgInt", out var rleai) && rleai.ValueKind == JsonValueKind.Number) o.RelLeftExtraArgInt = rleai.GetInt32();
             if (s.TryGetProperty("relLeftExtraSendFloat", out var rlesf))
                 if (rlesf.ValueKind == JsonValueKind.True || rlesf.ValueKind == JsonValueKind.False) o.RelLeftExtraSendFloat = rlesf.GetBoolean();
-            if (s.TryGetProperty("relLeftExtraArgFloat", out var rleaf2) && rleaf2.ValueKind == JsonValueKind.Number) o.RelLeftExtraArgFloat = rleaf2.GetDouble();
+            if (s.TryGetProperty("relLeftExtraArgFloat", out var rleaf) && rleaf.ValueKind == JsonValueKind.Number) o.RelLeftExtraArgFloat = rleaf.GetDouble();
             if (s.TryGetProperty("relLeftExtraSendBool", out var rlesb))
                 if (rlesb.ValueKind == JsonValueKind.True || rlesb.ValueKind == JsonValueKind.False) o.RelLeftExtraSendBool = rlesb.GetBoolean();
-            if (s.TryGetProperty("relLeftExtraArgBool", out var rleab2))
-                if (rleab2.ValueKind == JsonValueKind.True || rleab2.ValueKind == JsonValueKind.False) o.RelLeftExtraArgBool = rleab2.GetBoolean();
+            if (s.TryGetProperty("relLeftExtraArgBool", out var rleab))
+                if (rleab.ValueKind == JsonValueKind.True || rleab.ValueKind == JsonValueKind.False) o.RelLeftExtraArgBool = rleab.GetBoolean();
             if (s.TryGetProperty("relRightExtraSendString", out var rres))
                 if (rres.ValueKind == JsonValueKind.True || rres.ValueKind == JsonValueKind.False) o.RelRightExtraSendString = rres.GetBoolean();
             if (s.TryGetProperty("relRightExtraArgString", out var rrea) && rrea.ValueKind == JsonValueKind.String) o.RelRightExtraArgString = rrea.GetString() ?? "";
@@ -1502,13 +1502,13 @@ namespace MiveRia
             {
                 o.AbsMax = o.AbsMin + 1.0;
             }
-            if (s.TryGetProperty("absStep", out var as2) && as2.ValueKind == JsonValueKind.Number) o.AbsStep = as2.GetDouble();
+            if (s.TryGetProperty("absStep", out var ast) && ast.ValueKind == JsonValueKind.Number) o.AbsStep = ast.GetDouble();
             if (s.TryGetProperty("absAccelEnabled", out var aae))
                 if (aae.ValueKind == JsonValueKind.True || aae.ValueKind == JsonValueKind.False) o.AbsAccelEnabled = aae.GetBoolean();
 
             if (s.TryGetProperty("pressEnabled", out var pe))
                 if (pe.ValueKind == JsonValueKind.True || pe.ValueKind == JsonValueKind.False) o.PressEnabled = pe.GetBoolean();
-            if (s.TryGetProperty("pressAddress", out var pp) && pp.ValueKind == JsonValueKind.String) o.PressAddress = pp.GetString() ?? "/encoder/press";
+            if (s.TryGetProperty("pressAddress", out var pa) && pa.ValueKind == JsonValueKind.String) o.PressAddress = pa.GetString() ?? "/encoder/press";
             if (s.TryGetProperty("pressToggle", out var pt))
                 if (pt.ValueKind == JsonValueKind.True || pt.ValueKind == JsonValueKind.False) o.PressToggle = pt.GetBoolean();
             if (s.TryGetProperty("pressValueOn", out var pvon) && pvon.ValueKind == JsonValueKind.Number) o.PressValueOn = pvon.GetDouble();
@@ -1542,13 +1542,13 @@ namespace MiveRia
             if (s.TryGetProperty("pressReleaseUseAltAddress", out var pruaa))
                 if (pruaa.ValueKind == JsonValueKind.True || pruaa.ValueKind == JsonValueKind.False) o.PressReleaseUseAltAddress = pruaa.GetBoolean();
             if (s.TryGetProperty("pressReleaseAddress", out var prea) && prea.ValueKind == JsonValueKind.String) o.PressReleaseAddress = prea.GetString() ?? "";
-            if (s.TryGetProperty("pressReleaseEnabled", out var prextra))
-                if (prextra.ValueKind == JsonValueKind.True || prextra.ValueKind == JsonValueKind.False) o.PressReleaseEnabled = prextra.GetBoolean();
-            if (s.TryGetProperty("pressReleaseSendString", out var prts))
-                if (prts.ValueKind == JsonValueKind.True || prts.ValueKind == JsonValueKind.False) o.PressReleaseSendString = prts.GetBoolean();
-            if (s.TryGetProperty("pressReleaseArgString", out var prta) && prta.ValueKind == JsonValueKind.String) o.PressReleaseArgString = prta.GetString() ?? "";
-            if (s.TryGetProperty("pressReleaseSendInt", out var prki))
-                if (prki.ValueKind == JsonValueKind.True || prki.ValueKind == JsonValueKind.False) o.PressReleaseSendInt = prki.GetBoolean();
+            if (s.TryGetProperty("pressReleaseEnabled", out var pre))
+                if (pre.ValueKind == JsonValueKind.True || pre.ValueKind == JsonValueKind.False) o.PressReleaseEnabled = pre.GetBoolean();
+            if (s.TryGetProperty("pressReleaseSendString", out var prss))
+                if (prss.ValueKind == JsonValueKind.True || prss.ValueKind == JsonValueKind.False) o.PressReleaseSendString = prss.GetBoolean();
+            if (s.TryGetProperty("pressReleaseArgString", out var prag) && prag.ValueKind == JsonValueKind.String) o.PressReleaseArgString = prag.GetString() ?? "";
+            if (s.TryGetProperty("pressReleaseSendInt", out var prsi))
+                if (prsi.ValueKind == JsonValueKind.True || prsi.ValueKind == JsonValueKind.False) o.PressReleaseSendInt = prsi.GetBoolean();
             if (s.TryGetProperty("pressReleaseArgInt", out var prai) && prai.ValueKind == JsonValueKind.Number) o.PressReleaseArgInt = prai.GetInt32();
             if (s.TryGetProperty("pressReleaseSendFloat", out var prsf))
                 if (prsf.ValueKind == JsonValueKind.True || prsf.ValueKind == JsonValueKind.False) o.PressReleaseSendFloat = prsf.GetBoolean();
