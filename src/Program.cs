@@ -414,7 +414,7 @@ namespace MiveRia
         /// <summary>
         /// Persiste la configuracion actual del boton OSC via setSettings. Se
         /// llama solo cuando el modo toggle esta activo, para grabar el nuevo
-        /// estado ISON jus tde una pulsacion. Si el modo toggle NO esta activo
+        /// estado ISON justo despues de una pulsacion. Si el modo toggle NO esta activo
         /// no persistimos nada (asi no quitamos protagonismo al Property
         /// Inspector cuando es lo que manda la misma configuracion).
         /// </summary>
@@ -422,12 +422,11 @@ namespace MiveRia
         {
             try
             {
-                var settings = BuildButtonSettingsPayload(s);
                 var payload = JsonSerializer.Serialize(new
                 {
                     @event = "setSettings",
                     context = context,
-                    payload = settings
+                    payload = BuildButtonSettingsPayload(s)
                 });
                 return SendAsync(payload);
             }
@@ -815,7 +814,7 @@ namespace MiveRia
                 if (action == ActionOscButton)
                 {
                     // El preview del PI puede enviar estado atrasado de toggle (ON/OFF anterior)
-                    // mezclado con Ip/Puerto/etiquetas. Preservamos siempre el toggle =OSC actual
+                    // mezclado con Ip/Puerto/etiquetas. Preservamos siempre el estado de toggle actual
                     // del Stream Deck salvo que incluya explícitamente "toggleIsOn" en el payload
                     // interno.
                     var prevWasToggleOn = _buttonToggleState.TryGetValue(context, out var prevT) && prevT;
@@ -1317,14 +1316,13 @@ namespace MiveRia
                 }
 
                 // In momentary mode every press sends the press message, and dialUp sends nothing.
-                string addrMomentary = s.PressAddress;
                 var pdmArgs = new List<object>();
                 if (s.PressExtraSendString && !string.IsNullOrEmpty(s.PressExtraArgString)) pdmArgs.Add(s.PressExtraArgString);
                 if (s.PressExtraSendInt) pdmArgs.Add(s.PressExtraArgInt);
                 if (s.PressExtraSendFloat) pdmArgs.Add((float)s.PressExtraArgFloat);
                 if (s.PressExtraSendBool) pdmArgs.Add(s.PressExtraArgBool ? 1 : 0);
-                if (pdmArgs.Count == 0) client.Send(addrMomentary);
-                else client.Send(addrMomentary, pdmArgs.ToArray());
+                if (pdmArgs.Count == 0) client.Send(s.PressAddress);
+                else client.Send(s.PressAddress, pdmArgs.ToArray());
             }
             catch (Exception ex)
             {
